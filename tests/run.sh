@@ -14,7 +14,7 @@ run_setup() {
     (cd "$home" && HOME="$home" exec mono "$1") &
     local pid=$! win
     win=$(timeout 60 xdotool search --sync --name "^$2\$" | head -1)
-    if [ -n "$win" ]; then xdotool key --window "$win" Return; else echo "  FAIL: no message box '$2'"; ok=0; fi
+    if [ -n "$win" ]; then xdotool key --window "$win" Return; else echo "  FAIL: no message box '$2'" >&2; ok=0; fi
     for _ in $(seq 30); do kill -0 $pid 2>/dev/null || break; sleep 1; done
     kill $pid 2>/dev/null
     wait $pid; rc=$?
