@@ -131,7 +131,8 @@ namespace IndependentBooksSetup
                     });
                 }
 
-                MessageBox.Show("Independent Books has been successfully installed!\n\nA shortcut has been created on your Desktop.",
+                // The Desktop shortcut is mentioned only if CreateShortcut actually made it.
+                MessageBox.Show("Independent Books has been successfully installed!" + (File.Exists(shortcutPath) ? "\n\nA shortcut has been created on your Desktop." : ""),
                     "Independent Books Setup",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
@@ -148,8 +149,8 @@ namespace IndependentBooksSetup
             try
             {
                 Type wshType = Type.GetTypeFromProgID("WScript.Shell");
-                // Without WScript.Shell no shortcut is made, and the install still reports
-                // success.
+                // Without WScript.Shell no shortcut is made; the install still reports
+                // success, without the shortcut line.
                 if (wshType == null) return;
 
                 dynamic wshShell = Activator.CreateInstance(wshType);
