@@ -39,14 +39,14 @@ namespace IndependentBooksSetup
                     catch { }
                 }
 
-                // 1. Setup target install directory in Local AppData
+                // Setup target install directory in Local AppData
                 string installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "IndependentBooks");
                 if (!Directory.Exists(installDir))
                 {
                     Directory.CreateDirectory(installDir);
                 }
 
-                // 2. Extract embedded payload zip
+                // Extract embedded payload zip
                 string installDirFullPath = Path.GetFullPath(installDir);
                 // The trailing separator keeps the prefix check from accepting a sibling folder:
                 // "...\IndependentBooks2\x" starts with "...\IndependentBooks" but not with
@@ -108,7 +108,7 @@ namespace IndependentBooksSetup
                     }
                 }
 
-                // 3. Create Desktop shortcut
+                // Create Desktop shortcut
                 string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                 string shortcutPath = Path.Combine(desktopPath, "Independent Books.lnk");
                 CreateShortcut(shortcutPath, Path.Combine(installDir, "IndependentBooks.exe"), installDir, "Independent Books - 1:1 Tally Prime Accounting Application");
@@ -119,7 +119,7 @@ namespace IndependentBooksSetup
                 Directory.CreateDirectory(appStartMenuFolder);
                 CreateShortcut(Path.Combine(appStartMenuFolder, "Independent Books.lnk"), Path.Combine(installDir, "IndependentBooks.exe"), installDir, "Independent Books");
 
-                // 4. Auto-launch Independent Books
+                // Auto-launch Independent Books
                 string exePath = Path.Combine(installDir, "IndependentBooks.exe");
                 // The program is launched only if the payload actually held the executable.
                 if (File.Exists(exePath))
